@@ -106,7 +106,9 @@ internal sealed class RelayCommand : Command<RelayCommand.Settings>
             ContractResolver = new CamelCasePropertyNamesContractResolver()
         };
 
-        httpClient = new HttpClient { BaseAddress = new Uri($"http://localhost:{settings!.Port}") };
+        // --verbose hands the client the LoggingHandler, which prints each request and response.
+        httpClient = settings!.Verbose ? new HttpClient(new LoggingHandler()) : new HttpClient();
+        httpClient.BaseAddress = new Uri($"http://localhost:{settings.Port}");
 
         api = new RestClient(httpClient) { JsonSerializerSettings = jsonSettings }.For<IInputApi>();
 

@@ -5,6 +5,28 @@ using KeyBindings.RawInput.Native;
 namespace KeyBindings.RawInput.Devices;
 
 /// <summary>
+/// Event args for a button press or release; ButtonIndex counts from 0.
+/// </summary>
+internal sealed class RawButtonEventArgs : EventArgs
+{
+    public required Guid DeviceId { get; init; }
+    public required string DeviceName { get; init; }
+    public required int ButtonIndex { get; init; }
+    public required bool IsPressed { get; init; }
+}
+
+/// <summary>
+/// Event args for a hat change; Value -1 is centred.
+/// </summary>
+internal sealed class RawPovEventArgs : EventArgs
+{
+    public required Guid DeviceId { get; init; }
+    public required string DeviceName { get; init; }
+    public required int PovIndex { get; init; }
+    public required int Value { get; init; }
+}
+
+/// <summary>
 /// Represents a raw HID device (joystick, gamepad, etc.).
 /// </summary>
 internal sealed class RawHidDevice : IRawInputDevice
