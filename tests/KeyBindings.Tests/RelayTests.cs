@@ -39,7 +39,7 @@ public class RelayTests
         File.WriteAllText(configPath, """
             {"keyboard": [{"text": "Ctrl+A"}], "ignoredDevices": [{"name": "HID Device 1209:0002"}]}
             """);
-        using var parent = Process.Start("sleep", "8");
+        using var parent = Process.Start("sleep", "10");
         using var run = new ProgramRun(Devices.Script, "relay", "--port", $"{port}", "--config", configPath, "--parent-pid", $"{parent.Id}");
 
         var seen = new List<string>();
