@@ -8,15 +8,21 @@ namespace KeyBindings.RawInput.Hid;
 internal sealed class HidReportParser(nint preparsedData, HidDeviceCapabilities capabilities, bool verbose)
 {
     /// <summary>
+    /// The caps grouped by report ID once, rather than filtered again for every report.
+    /// </summary>
+    private readonly ILookup<byte, HidButtonCapability> buttonsByReportId = capabilities.Buttons.ToLookup(b => b.ReportId);
+    private readonly ILookup<byte, HidPovCapability> povsByReportId = capabilities.Povs.ToLookup(p => p.ReportId);
+
+    /// <summary>
     /// Reads only the caps of the report's own ID (0 when the device numbers no reports); null when
     /// the report holds none of them or a HidP call refuses it.
     /// </summary>
     public HidReportState? Parse(nint report, uint length, byte? reportId)
     {
         var id = reportId ?? 0;
-        var buttons = capabilities.Buttons.Where(b => b.ReportId == id).ToList();
-        var povs = capabilities.Povs.Where(p => p.ReportId == id).ToList();
-        if (buttons.Count == 0 && povs.Count == 0)
+        var buttons = buttonsByReportId[id];
+        var povs = povsByReportId[id];
+        if (!buttons.Any() && !povs.Any())
             return null;
 
         var state = new HidReportState();
