@@ -32,14 +32,10 @@ internal sealed class KeyboardCommand : Command<KeyboardCommand.Settings>
             if (VirtualKeys.IsModifierKey(e.KeyCode))
                 return;
 
-            var modifiers = new[]
-            {
-                (VirtualKeys.VK_LCONTROL, VirtualKeys.VK_RCONTROL, "Ctrl+"),
-                (VirtualKeys.VK_LMENU, VirtualKeys.VK_RMENU, "Alt+"),
-                (VirtualKeys.VK_LSHIFT, VirtualKeys.VK_RSHIFT, "Shift+")
-            }.Where(m => rawInputManager.IsKeyPressed(m.Item1) || rawInputManager.IsKeyPressed(m.Item2))
-             .Select(m => m.Item3);
-            var combinedText = string.Concat(modifiers) + keyName;
+            var ctrl = rawInputManager.IsKeyPressed(VirtualKeys.VK_LCONTROL) || rawInputManager.IsKeyPressed(VirtualKeys.VK_RCONTROL);
+            var alt = rawInputManager.IsKeyPressed(VirtualKeys.VK_LMENU) || rawInputManager.IsKeyPressed(VirtualKeys.VK_RMENU);
+            var shift = rawInputManager.IsKeyPressed(VirtualKeys.VK_LSHIFT) || rawInputManager.IsKeyPressed(VirtualKeys.VK_RSHIFT);
+            var combinedText = (ctrl ? "Ctrl+" : "") + (alt ? "Alt+" : "") + (shift ? "Shift+" : "") + keyName;
 
             AnsiConsole.MarkupLine(combinedText == keyName
                 ? $"Key [springgreen1]pressed[/]: {combinedText} (Code: [blue]{e.KeyCode}[/])"
