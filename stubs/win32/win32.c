@@ -117,6 +117,9 @@ struct dev {
     char *name;
     uint8_t *rep;
 };
+/* Where the hats start in a report: after the report ID and the button bytes. */
+static int hat_offset(int buttons) { return 1 + (buttons + 7) / 8; }
+
 enum { DOWN, UP, POV, KEY, PLUG, UNPLUG };
 struct ev { uint64_t ms; int kind, dev, a, b, e0; HANDLE h; uint16_t make; }; /* dev -1: key with handle 0 */
 /* A posted message; WM_INPUT carries its RAWINPUT. */
@@ -232,7 +235,7 @@ static int parse_device(char **tok, int n, const char *name)
                       .vid = v[2], .pid = v[3], .buttons = v[4], .povs = v[5], .rid = v[6],
                       .name = name && *name ? strdup(name) : NULL};
     if (!kb) {
-        d->replen = 1 + (d->buttons + 7) / 8 + d->povs;
+        d->replen = hat_offset(d->buttons) + d->povs;
         d->rep = calloc(d->replen, 1);
         d->rep[0] = d->rid;
         memset(d->rep + d->replen - d->povs, 8, d->povs);
@@ -411,7 +414,7 @@ static void apply(const struct ev *e)
         hid_input(d);
         break;
     case POV:
-        d->rep[1 + (d->buttons + 7) / 8 + e->a] = e->b;
+        d->rep[hat_offset(d->buttons) + e->a] = e->b;
         hid_input(d);
         break;
     case KEY:
@@ -739,7 +742,7 @@ NTSTATUS HidP_GetCaps(const void *pp, HIDP_CAPS *caps)
     const struct ppd *b = ppd(pp);
     if (!b) return HIDP_STATUS_INVALID_PREPARSED_DATA;
     *caps = (HIDP_CAPS){.Usage = b->usage, .UsagePage = b->page,
-                        .InputReportByteLength = 1 + (b->buttons + 7) / 8 + b->povs,
+                        .InputReportByteLength = hat_offset(b->buttons) + b->povs,
                         .NumberInputButtonCaps = b->buttons > 0, .NumberInputValueCaps = b->povs};
     return HIDP_STATUS_SUCCESS;
 }
@@ -779,7 +782,7 @@ NTSTATUS HidP_GetValueCaps(int32_t type, HIDP_VALUE_CAPS *caps, uint16_t *len, c
 static NTSTATUS check(const struct ppd *b, int32_t type, int found, const uint8_t *rep, uint32_t len)
 {
     if (!b) return HIDP_STATUS_INVALID_PREPARSED_DATA;
-    if (len != 1u + (b->buttons + 7) / 8 + b->povs) return HIDP_STATUS_INVALID_REPORT_LENGTH;
+    if (len != (uint32_t)(hat_offset(b->buttons) + b->povs)) return HIDP_STATUS_INVALID_REPORT_LENGTH;
     if (type != HidP_Input || !found) return HIDP_STATUS_USAGE_NOT_FOUND;
     return rep[0] == b->rid ? HIDP_STATUS_SUCCESS : HIDP_STATUS_INCOMPATIBLE_REPORT_ID;
 }
@@ -807,6 +810,6 @@ NTSTATUS HidP_GetUsageValue(int32_t type, uint16_t page, uint16_t link, uint16_t
 {
     const struct ppd *b = ppd(pp);
     NTSTATUS s = check(b, type, b && page == 0x01 && usage == 0x39 && link < b->povs, rep, rep_len);
-    if (s == HIDP_STATUS_SUCCESS) *value = rep[1 + (b->buttons + 7) / 8 + link];
+    if (s == HIDP_STATUS_SUCCESS) *value = rep[hat_offset(b->buttons) + link];
     return s;
 }
