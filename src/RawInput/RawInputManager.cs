@@ -177,7 +177,7 @@ public sealed class RawInputManager : IDisposable
         _keyboardDevices[handle] = device;
 
         if (_verbose)
-            AnsiConsole.MarkupLine($"Registered keyboard: [blue]{name}[/]");
+            AnsiConsole.MarkupLine($"Registered keyboard: [blue]{Markup.Escape(name)}[/]");
     }
 
     /// <summary>
@@ -234,7 +234,7 @@ public sealed class RawInputManager : IDisposable
 
         if (_verbose)
         {
-            AnsiConsole.MarkupLine($"Registered HID device: [blue]{name}[/] " +
+            AnsiConsole.MarkupLine($"Registered HID device: [blue]{Markup.Escape(name)}[/] " +
                 $"[grey](Buttons: {caps.ButtonCount}, POVs: {caps.PovCount})[/]");
         }
     }
@@ -250,7 +250,7 @@ public sealed class RawInputManager : IDisposable
             if (_hidDevices.TryGetValue(handle, out var device))
             {
                 if (_verbose)
-                    AnsiConsole.MarkupLine($"Device removed: [red]{device.Name}[/]");
+                    AnsiConsole.MarkupLine($"Device removed: [red]{Markup.Escape(device.Name)}[/]");
 
                 // Handlers are detached before Dispose so a disposing device cannot raise events
                 // into the manager.
@@ -263,7 +263,7 @@ public sealed class RawInputManager : IDisposable
             if (_keyboardDevices.TryGetValue(handle, out var keyboard))
             {
                 if (_verbose)
-                    AnsiConsole.MarkupLine($"Keyboard removed: [red]{keyboard.Name}[/]");
+                    AnsiConsole.MarkupLine($"Keyboard removed: [red]{Markup.Escape(keyboard.Name)}[/]");
 
                 keyboard.KeyChanged -= OnKeyboardKeyChanged;
                 keyboard.Dispose();

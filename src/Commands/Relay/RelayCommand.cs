@@ -216,7 +216,7 @@ internal sealed class RelayCommand : Command<RelayCommand.Settings>
 
         try
         {
-            api.Devices(deviceDtos);
+            api.Devices(deviceDtos).GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {
@@ -292,7 +292,7 @@ internal sealed class RelayCommand : Command<RelayCommand.Settings>
         if (settings!.Verbose)
         {
             string status = e.IsPressed ? "[springgreen1]pressed[/]" : "[yellow]released[/]";
-            AnsiConsole.MarkupLine($"{e.DeviceName} - Button {e.ButtonIndex} {status} [grey]({e.DeviceId})[/]");
+            AnsiConsole.MarkupLine($"{Markup.Escape(e.DeviceName)} - Button {e.ButtonIndex} {status} [grey]({e.DeviceId})[/]");
         }
 
         if (!CheckButtonBinding(e.ButtonIndex, e.DeviceId, ButtonType.Button))
@@ -326,7 +326,7 @@ internal sealed class RelayCommand : Command<RelayCommand.Settings>
         {
             // -1 is printed as "Centered".
             string value = e.Value == -1 ? "Centered" : $"{e.Value}";
-            AnsiConsole.MarkupLine($"[blue]{e.DeviceName} ({e.DeviceId}) - POV {e.PovIndex} changed to {value}[/]");
+            AnsiConsole.MarkupLine($"[blue]{Markup.Escape(e.DeviceName)} ({e.DeviceId}) - POV {e.PovIndex} changed to {value}[/]");
         }
 
         if (!CheckButtonBinding(e.PovIndex, e.DeviceId, ButtonType.Pov))
