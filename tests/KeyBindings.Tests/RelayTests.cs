@@ -34,7 +34,7 @@ public class RelayTests
             }
         });
 
-        var configDirectory = Directory.CreateTempSubdirectory();
+        var configDirectory = Directory.CreateTempSubdirectory("key bindings [test] ");
         var configPath = Path.Combine(configDirectory.FullName, "key_bindings.json");
         File.WriteAllText(configPath, """
             {"keyboard": [{"text": "Ctrl+A"}], "ignoredDevices": [{"name": "HID Device 1209:0002"}]}

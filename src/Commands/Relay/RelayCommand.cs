@@ -158,7 +158,7 @@ internal sealed class RelayCommand : Command<RelayCommand.Settings>
                 "key_bindings.json"
             );
 
-            AnsiConsole.MarkupLine($"[grey]no --config passed, assuming config path[/] [white]{configPath}[/]");
+            AnsiConsole.MarkupLine($"[grey]no --config passed, assuming config path[/] [white]{Markup.Escape(configPath)}[/]");
 
             if (!File.Exists(configPath))
             {
@@ -167,7 +167,7 @@ internal sealed class RelayCommand : Command<RelayCommand.Settings>
             }
         }
 
-        AnsiConsole.MarkupLine($"[grey]watching config file[/] [white]{configPath}[/]");
+        AnsiConsole.MarkupLine($"[grey]watching config file[/] [white]{Markup.Escape(configPath)}[/]");
         configWatch = new ConfigWatch(configPath);
 
         configWatch.ConfigChanged += (_, args) =>
