@@ -61,24 +61,23 @@ internal sealed class RawKeyboardDevice : IRawInputDevice
         bool isExtended = (rawKeyboard.Flags & 0x0002) != 0;
 
         // Map generic modifier keys to their left/right VK_ counterparts
-        if (vKey == 0x10) // SHIFT
+        if (vKey == VirtualKeys.VK_SHIFT)
         {
-            // VK_LSHIFT=160, VK_RSHIFT=161
             // Use MakeCode to differentiate: 54 = Right Shift, 42 = Left Shift
             if (rawKeyboard.MakeCode == 54)
-                vKey = 161;
+                vKey = VirtualKeys.VK_RSHIFT;
             else
-                vKey = 160;
+                vKey = VirtualKeys.VK_LSHIFT;
         }
-        else if (vKey == 0x11) // CTRL
+        else if (vKey == VirtualKeys.VK_CONTROL)
         {
             // Extended flag indicates right control
-            vKey = isExtended ? 163 : 162;
+            vKey = isExtended ? VirtualKeys.VK_RCONTROL : VirtualKeys.VK_LCONTROL;
         }
-        else if (vKey == 0x12) // ALT
+        else if (vKey == VirtualKeys.VK_MENU)
         {
             // Extended flag indicates right alt/altgr
-            vKey = isExtended ? 165 : 164;
+            vKey = isExtended ? VirtualKeys.VK_RMENU : VirtualKeys.VK_LMENU;
         }
 
         // Skip if state unchanged
