@@ -450,10 +450,10 @@ public sealed class RawInputManager : IDisposable
             if (!deviceInfo.HasValue)
                 continue;
 
-            var hidInfoTemp = deviceInfo.Value.Hid;
+            var hidInfo = deviceInfo.Value.Hid;
             var devicePath = GetDevicePath(device.Device);
             var name = devicePath != null ? GetDeviceName(devicePath) : null;
-            name ??= $"HID Device {hidInfoTemp.VendorId:X4}:{hidInfoTemp.ProductId:X4}";
+            name ??= $"HID Device {hidInfo.VendorId:X4}:{hidInfo.ProductId:X4}";
 
             // Calculate button and POV count
             int buttonCount = 0;
@@ -479,7 +479,6 @@ public sealed class RawInputManager : IDisposable
                 }
             }
 
-            var hidInfo = deviceInfo.Value.Hid;
             hidDevices.Add(new RawInputDeviceInfo
             {
                 Id = device.Device.ToString(),
