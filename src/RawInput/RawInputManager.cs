@@ -511,7 +511,7 @@ public sealed class RawInputManager : IDisposable
 
     private static string FormatUsage(ushort usagePage, ushort usage)
     {
-        if (usagePage == 0x01) // Generic Desktop
+        if (usagePage == Native.RawInputInterop.USAGE_PAGE_GENERIC_DESKTOP)
         {
             return usage switch
             {
