@@ -5,14 +5,14 @@ namespace KeyBindings;
 
 public static class JoystickExtensions
 {
-    public static bool HasForceFeedback(this Joystick e)
+    public static bool HasForceFeedback(this Joystick joystick)
     {
         try
         {
             // Any device error while listing effects reads as having no force feedback.
-            return e.GetEffects().Any();
+            return joystick.GetEffects().Any();
         }
-        catch (SharpDXException _)
+        catch (SharpDXException)
         {
             return false;
         }
