@@ -1,6 +1,7 @@
 using KeyBindings;
 using KeyBindings.Commands.Dump;
 using KeyBindings.Commands.Joystick;
+using KeyBindings.Commands.Keyboard;
 using KeyBindings.Commands.List;
 using KeyBindings.Commands.Relay;
 using Spectre.Console;
@@ -23,7 +24,7 @@ class Program
             config.AddCommand<JoystickCommand>("joystick");
             config.AddCommand<RelayCommand>("relay");
             config.AddCommand<DumpCommand>("dump");
-            config.AddCommand<KeyBindings.Commands.Keyboard.KeyboardCommand>("keyboard");
+            config.AddCommand<KeyboardCommand>("keyboard");
         });
 
         return app.Run(args);
